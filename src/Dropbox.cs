@@ -91,7 +91,7 @@ namespace DropBoxService
                 List<string> FNames = new List<string>();
                 foreach (string fPath in filePaths)
                 {
-                    FNames.Add(System.Configuration.ConfigurationSettings.AppSettings["DroppedURL"] + fPath.Remove(0, fPath.LastIndexOf(@"\") + 1));
+                    FNames.Add(System.Configuration.ConfigurationSettings.AppSettings["DroppedURL"] + fPath.Remove(0, fPath.LastIndexOf(Path.DirectorySeparatorChar) + 1));
                 }
                 return FNames.ToArray();
             }
@@ -134,7 +134,7 @@ namespace DropBoxService
                 string[] filePaths = Directory.GetFiles(Server.MapPath(System.Configuration.ConfigurationSettings.AppSettings["DroppedPath"]));
                 Random rd = new Random();
                 int num = rd.Next(filePaths.Length);
-                return System.Configuration.ConfigurationSettings.AppSettings["DroppedURL"] + filePaths[num].Remove(0, filePaths[num].LastIndexOf(@"\") + 1);
+                return System.Configuration.ConfigurationSettings.AppSettings["DroppedURL"] + filePaths[num].Remove(0, filePaths[num].LastIndexOf(Path.DirectorySeparatorChar) + 1);
             }
         }
 
