@@ -45,6 +45,8 @@ namespace DropBoxService
                 int i = 1;
                 try
                 {
+                    if (Path.GetFileName(FileName) != FileName)
+                        throw new ArgumentException("FileName must not contain a folder");
                     while ((File.Exists(Server.MapPath(System.Configuration.ConfigurationSettings.AppSettings["DroppedPath"] + Filename))))
                     {
                         Filename = i + "_" + FileName;
@@ -60,19 +62,20 @@ namespace DropBoxService
                     {
                         f = new FileStream(Server.MapPath(System.Configuration.ConfigurationSettings.AppSettings["DroppedPath"] + FileName), FileMode.Append);
                     }
-                    ms.WriteTo(f);
+                    using (f)
+                    {
+                        ms.WriteTo(f);
+                    }
                     ms.Close();
-                    f.Close();
-                    f.Dispose();
                 }
                 catch (Exception exp)
                 {
                     return exp.Message;
                 }
                 if (Append)
-                    return System.Configuration.ConfigurationSettings.AppSettings["DroppedURL"] + Server.UrlPathEncode(FileName);
+                    return System.Configuration.ConfigurationSettings.AppSettings["DroppedURL"] + HttpUtility.UrlPathEncode(FileName);
                 else
-                    return System.Configuration.ConfigurationSettings.AppSettings["DroppedURL"] + Server.UrlPathEncode(Filename);
+                    return System.Configuration.ConfigurationSettings.AppSettings["DroppedURL"] + HttpUtility.UrlPathEncode(Filename);
 
             }
         }
@@ -107,7 +110,7 @@ namespace DropBoxService
             }
             else
             {
-                if (File.Exists(Server.MapPath(System.Configuration.ConfigurationSettings.AppSettings["DroppedPath"]) + FileName))
+                if (Path.GetFileName(FileName) == FileName && File.Exists(Server.MapPath(System.Configuration.ConfigurationSettings.AppSettings["DroppedPath"]) + FileName))
                 {
                     File.Delete(Server.MapPath(System.Configuration.ConfigurationSettings.AppSettings["DroppedPath"]) + FileName);
                 }
@@ -132,6 +135,8 @@ namespace DropBoxService
             else
             {
                 string[] filePaths = Directory.GetFiles(Server.MapPath(System.Configuration.ConfigurationSettings.AppSettings["DroppedPath"]));
+                if (filePaths.Length == 0)
+                    return "";
                 Random rd = new Random();
                 int num = rd.Next(filePaths.Length);
                 return System.Configuration.ConfigurationSettings.AppSettings["DroppedURL"] + filePaths[num].Remove(0, filePaths[num].LastIndexOf(Path.DirectorySeparatorChar) + 1);

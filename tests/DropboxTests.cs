@@ -98,6 +98,10 @@ namespace DropBoxService.Tests
             Assert.Equal("other", Download("1_" + name));
             Assert.Equal(name, Drop(" world", name, append: true));
             Assert.Equal("hello world", Download(name));
+            Download(Drop("x", "a " + name));
+            dropped.Add("../" + name);
+            service.Call("DropFile", new byte[] { 1 }, "../" + name, true, Service.Secret);
+            Assert.False(File.Exists(Path.Combine(service.Folder, "../" + name)));
         }
 
         [Fact]
@@ -109,11 +113,17 @@ namespace DropBoxService.Tests
             Assert.False(File.Exists(Path.Combine(service.Folder, gone)));
             Assert.DoesNotContain(Service.Url + gone, rest);
             Assert.Contains(Service.Url + kept, rest);
+            dropped.Add("../" + gone);
+            File.WriteAllText(Path.Combine(service.Folder, "../" + gone), "");
+            service.Call("DeleteFile", "../" + gone, Service.Secret);
+            Assert.True(File.Exists(Path.Combine(service.Folder, "../" + gone)));
         }
 
         [Fact]
         public void GetRandomFilenameAnswersADroppedFilesUrl()
         {
+            if (List() is [""])
+                Assert.Equal([""], service.Call("GetRandomFilename", Service.Secret));
             Drop("1");
             Drop("2");
             var url = service.Call("GetRandomFilename", Service.Secret).Single();
