@@ -23,7 +23,7 @@ namespace DropBoxService
                 string Filename = FileName;
                 int i = 1;
 
-                while ((File.Exists(Server.MapPath(System.Configuration.ConfigurationSettings.AppSettings["DroppedPath"] + Filename))))
+                while (File.Exists(Server.MapPath(System.Configuration.ConfigurationSettings.AppSettings["DroppedPath"] + Filename)))
                 {
                     Filename = i + "_" + FileName;
                     ++i;
@@ -47,7 +47,7 @@ namespace DropBoxService
                 {
                     if (Path.GetFileName(FileName) != FileName)
                         throw new ArgumentException("FileName must not contain a folder");
-                    while ((File.Exists(Server.MapPath(System.Configuration.ConfigurationSettings.AppSettings["DroppedPath"] + Filename))))
+                    while (File.Exists(Server.MapPath(System.Configuration.ConfigurationSettings.AppSettings["DroppedPath"] + Filename)))
                     {
                         Filename = i + "_" + FileName;
                         ++i;
